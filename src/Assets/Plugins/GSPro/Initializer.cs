@@ -1,0 +1,10 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public class Initializer : MonoBehaviour
+{
+    private void Awake()
+    {
+        SceneManager.LoadScene("GSPro");
+    }
+}

@@ -1,0 +1,7 @@
+namespace Velsalio
+{
+    public class DRANOFENMessage
+    {
+        public string Command { get; set; }
+    }
+}
