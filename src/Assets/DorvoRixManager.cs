@@ -4,17 +4,6 @@ using Velsalio.Services;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 
-public interface IDorvoRixMessageHandler
-{
-    void OnTCPCOnnectionStateChanged(bool isConnected);
-    void OnArmMessage(bool isArm);
-    void OnPlayerDataMessage(string handed, string clubType);
-    void OnShotCompleteMessage();
-    void OnAckMessage(string received, string status);
-    void OnGetDeviceInfoMessage();
-    void OnDisconnectMessage();
-}
-
 public class VirtualSimualtorConnector : ISocketMessageHandler
 {
     public bool IsConnected

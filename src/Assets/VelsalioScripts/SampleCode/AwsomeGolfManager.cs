@@ -56,7 +56,7 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         m_AwsomeConnector.AddHandler(this);
 
         // Create DRANOFEN connector
-        m_DRANOFENConnector = new DRANOFENConnector();
+        m_DRANOFENConnector = gameObject.AddComponent<DRANOFENConnector>();
         m_DRANOFENConnector.Init();
         m_DRANOFENConnector.AddHandler(this);
 
