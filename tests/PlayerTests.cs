@@ -1,0 +1,69 @@
+using System.Text;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Velsalio.Services;
+using Xunit;
+
+public class PlayerTests : ProgramTest
+{
+    // Job 1: from "Init" the GSPro program connects to GSPro on 127.0.0.1:921.
+    [Fact]
+    public void GSProConnectsAtStartAndShowsItsLoss()
+    {
+        using var gspro = new Listener(921);
+        Start("GSPro");
+        Until(() => Engine.LoadedScenes.Contains("GSPro") && Text("consolText").Contains("Connected GSPro"));
+        Assert.Equal(Color.green, ColorOf("gsproCircle"));
+        Assert.False(Get<UnityEngine.UI.Button>("gsproConnectButton").enabled);
+
+        gspro.Dispose();
+        Until(() => Text("consolText").Contains("Disconnected from GSPro"));
+        Assert.Equal(Color.red, ColorOf("gsproCircle"));
+        Assert.True(Get<UnityEngine.UI.Button>("gsproConnectButton").enabled);
+    }
+
+    // Job 12: the console's content height follows its text.
+    [Fact]
+    public void ConsoleContentGrowsWithItsText()
+    {
+        Start("VirtualSimulator");
+        Run(0.1);
+        Input("type", "_portInputField", "x");
+        Input("click", "_connectButton");
+        Input("click", "_connectButton");
+        Run(0.1);
+        Assert.Equal(2 * TMPro.TMP_Text.k_LineHeight + 20, Get<RectTransform>("_contentRectTransform").sizeDelta.y);
+    }
+
+    // Job 13: Tab moves the selection to the next field down.
+    [Fact]
+    public void TabSelectsTheNextField()
+    {
+        Start("VirtualSimulator");
+        Run(0.1);
+        Input("click", "_ipInputField");
+        Input("key", "Tab");
+        Run(0.1);
+        Assert.Equal("_portInputField", EventSystem.current.currentSelectedGameObject.name);
+    }
+
+    [Theory]
+    [InlineData("{\"Code\":202}{\"Code\":203}", "{\"Code\":202}", "{\"Code\":203}")]
+    [InlineData("{\"Code\":201,\"Player\":{\"Club\":\"DR\"}}", "{\"Code\":201,\"Player\":{\"Club\":\"DR\"}}", "")]
+    [InlineData("{\"Code\":20", "", "")]
+    public void GetJsonResponseTakesWholeObjects(string received, string first, string second)
+    {
+        var buffer = new StringBuilder(received);
+        Assert.Equal(first, SocketManager.GetJsonResponse(buffer));
+        Assert.Equal(second, SocketManager.GetJsonResponse(buffer));
+    }
+
+    [Fact]
+    public void GetJsonResponseJoinsAMessageSplitOverTwoReads()
+    {
+        var buffer = new StringBuilder("{\"Code\":200,\"Mess");
+        Assert.Equal("", SocketManager.GetJsonResponse(buffer));
+        buffer.Append("age\":\"Ball Data received\"}");
+        Assert.Equal("{\"Code\":200,\"Message\":\"Ball Data received\"}", SocketManager.GetJsonResponse(buffer));
+    }
+}
