@@ -13,8 +13,6 @@ using UnityEngine.UI;
 using Velsalio.Services;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 // Starts a program as the player does, with a fresh data folder, swing file and closed web host.
 public abstract class ProgramTest : IDisposable
 {
@@ -65,6 +63,10 @@ public abstract class ProgramTest : IDisposable
 
     protected static T Script<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
+    protected static string Log() => new StreamReader(new FileStream(Path.Combine(Application.persistentDataPath, "Player.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd();
+
+    protected static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
+
     protected void Swing(string values) => File.AppendAllText(Path.Combine(m_Home, "shots"), values + "\n");
 
     // Scans, connects to the device stand-in and waits for the connection.
@@ -111,7 +113,7 @@ public sealed class Listener : IDisposable
 
     public BlockingCollection<string> Messages { get; } = new BlockingCollection<string>();
 
-    public bool HasClient => m_Client != null;
+    public System.Collections.Generic.List<string> Seen { get; } = new System.Collections.Generic.List<string>();
 
     public void Send(string message)
     {
@@ -127,11 +129,12 @@ public sealed class Listener : IDisposable
         {
             while (found == null && Messages.TryTake(out var message))
             {
+                Seen.Add(message);
                 found = message.Contains(contains) ? message : null;
             }
 
             return found != null;
-        }, seconds), "no message with " + contains);
+        }, seconds), $"no message with {contains} in:\n{string.Join("\n", Seen)}");
         return found;
     }
 

@@ -250,6 +250,7 @@ namespace UnityEngine
         {
             foreach (var go in Objects())
             {
+                go.m_Components.ForEach(c => c.m_Destroyed = true);
                 go.m_Destroyed = true;
             }
 

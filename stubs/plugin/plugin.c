@@ -5,7 +5,8 @@
  *
  * Commands written to it: [0x11, op, id, args...]: 0x81 detect (args: 1 on, 0 off), 0x82 club,
  * 0x83 status, 0x87 club data. Notifications (characteristic 86602102-..., a hex string):
- * [kind 0x11 answer / 0x71 status, state, id, ...]: 1 started (club head, ready), 2 completed (ball),
+ * [kind 0x11 answer / 0x71 status, state, id, ...]: 1 started (club head, ready; 0x64: waiting for the
+ * ball, sent first at each detect on, then club head and ready set), 2 completed (ball),
  * 3 idle (result), 7 club data; int16 little-endian, x100 for speed and angles, x1 for spins.
  * A swing is a line appended to the file named by DORVORIX_SHOTS while detection is on: ball speed (m/s),
  * launch angle, direction, total spin (rpm), spin axis, back spin, side spin, club path, face angle,
@@ -214,6 +215,10 @@ int _write(const uint16_t *uuid, int uuidLength, const uint8_t *value, int value
         case 0x81:
             detecting = valueLength > 3 && value[3] == 1;
             detect_id = value[2];
+            if (detecting) {
+                uint8_t waiting[5] = { 0x11, 0x01, value[2], 0x64, 0x00 };
+                push(-1, waiting, 5);
+            }
             notify_state(0x11, value[2]);
             break;
         case 0x83:
