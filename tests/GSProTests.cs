@@ -23,9 +23,6 @@ public class GSProTests : ProgramTest
     private static string Player201(string handed, string club, int distance) =>
         $"{{\"Code\":201,\"Player\":{{\"Handed\":\"{handed}\",\"Club\":\"{club}\",\"DistanceToTarget\":{distance}}}}}";
 
-    // The club commands written to the device: "number-selection-hand".
-    private static string[] ClubCommands() => Log().Split('\n').Where(l => l.StartsWith("DRANOFENWrite:: 11-82")).Select(l => l.Substring(25, 8)).ToArray();
-
     // Job 2
     [Fact]
     public void ScanAddsTheDeviceOnceAndStops()

@@ -67,6 +67,11 @@ public abstract class ProgramTest : IDisposable
 
     protected static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
 
+    protected static float[] Numbers(Newtonsoft.Json.Linq.JToken values) => values.Children<Newtonsoft.Json.Linq.JProperty>().Select(p => (float)p.Value).ToArray();
+
+    // The club commands written to the device: "number-selection-hand".
+    protected static string[] ClubCommands() => Log().Split('\n').Where(l => l.StartsWith("DRANOFENWrite:: 11-82")).Select(l => l.Substring(25, 8)).ToArray();
+
     protected void Swing(string values) => File.AppendAllText(Path.Combine(m_Home, "shots"), values + "\n");
 
     // Scans, connects to the device stand-in and waits for the connection.
