@@ -30,9 +30,11 @@ public abstract class ProgramTest : IDisposable
         Engine.RunUntil(() => false, 0.3);
         SetField(typeof(SocketManager), "m_Handlers", null);
         SetField(typeof(SocketManager), "m_IsConnected", false);
+        SetField(typeof(SingletonMonoBehaviour<SocketManager>), "<Quitting>k__BackingField", false);
         ((StringBuilder)GetField(typeof(SocketManager), "m_buffer")).Clear();
         ((System.Collections.Generic.Queue<byte[]>)GetField(typeof(SocketManager), "m_Queue")).Clear();
         ((System.Collections.Generic.Queue<byte[]>)GetField(typeof(DRANOFENConnector), "m_Queue")).Clear();
+        Unity.Services.UserReporting.UserReportingService.Instance.ClearOngoingReport();
         Directory.CreateDirectory(m_Home);
         Environment.SetEnvironmentVariable("HOME", m_Home);
         Environment.SetEnvironmentVariable("DORVORIX_SHOTS", Path.Combine(m_Home, "shots"));
@@ -170,6 +172,52 @@ public sealed class Listener : IDisposable
         }
         catch (Exception)
         {
+        }
+    }
+}
+
+// The maker's web server on 127.0.0.1:8089, answering the given version; keeps each usage report's body.
+public sealed class WebServer : IDisposable
+{
+    private readonly HttpListener m_Listener = new HttpListener();
+
+    public WebServer(string version)
+    {
+        Environment.SetEnvironmentVariable("UNITY_WEB_HOST", "http://127.0.0.1:8089");
+        m_Listener.Prefixes.Add("http://127.0.0.1:8089/");
+        m_Listener.Start();
+        new Thread(() =>
+        {
+            while (Try(out var context))
+            {
+                var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                if (context.Request.Url.AbsolutePath == "/v1/usage")
+                {
+                    Usage.Add(body);
+                }
+
+                var answer = Encoding.UTF8.GetBytes("{\"GSProConnectorVersion\":\"" + version + "\"}");
+                context.Response.OutputStream.Write(answer, 0, answer.Length);
+                context.Response.Close();
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    public BlockingCollection<string> Usage { get; } = new BlockingCollection<string>();
+
+    public void Dispose() => m_Listener.Close();
+
+    private bool Try(out HttpListenerContext context)
+    {
+        try
+        {
+            context = m_Listener.GetContext();
+            return true;
+        }
+        catch (Exception)
+        {
+            context = null;
+            return false;
         }
     }
 }

@@ -89,7 +89,7 @@ namespace Velsalio.Services
             string[] clientParts = clientVersion.Split('.');
             string[] serverParts = serverVersion.Split('.');
 
-            for (int i = 0; i < Math.Min(clientParts.Length, serverParts.Length); i++)
+            for (int i = 0; i < Math.Max(clientParts.Length, serverParts.Length); i++)
             {
                 int client = i < clientParts.Length ? int.Parse(clientParts[i]) : 0;
                 int server = i < serverParts.Length ? int.Parse(serverParts[i]) : 0;
