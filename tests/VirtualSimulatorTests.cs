@@ -8,13 +8,18 @@ public class VirtualSimulatorTests : ProgramTest
 
     public override void Dispose() => m_Server.Dispose();
 
-    private void StartConnected()
+    private static void StartConnecting(string port)
     {
         Start("VirtualSimulator");
         Run(0.1);
         Input("type", "_ipInputField", "127.0.0.1");
-        Input("type", "_portInputField", "9300");
+        Input("type", "_portInputField", port);
         Input("click", "_connectButton");
+    }
+
+    private static void StartConnected()
+    {
+        StartConnecting("9300");
         Until(() => ColorOf("_connectStateDotImage").Equals(Color.green));
     }
 
@@ -31,11 +36,7 @@ public class VirtualSimulatorTests : ProgramTest
     [Fact]
     public void ConnectsToTheTypedAddressSendsHeartbeatsAndDisconnects()
     {
-        Start("VirtualSimulator");
-        Run(0.1);
-        Input("type", "_ipInputField", "127.0.0.1");
-        Input("type", "_portInputField", "93o0");
-        Input("click", "_connectButton");
+        StartConnecting("93o0");
         Assert.Contains("- Invalid value on ip or port input field", Text("_console"));
 
         StartConnected();
