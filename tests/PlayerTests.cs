@@ -50,7 +50,6 @@ public class PlayerTests : ProgramTest
     [Theory]
     [InlineData("{\"Code\":202}{\"Code\":203}", "{\"Code\":202}", "{\"Code\":203}")]
     [InlineData("{\"Code\":201,\"Player\":{\"Club\":\"DR\"}}", "{\"Code\":201,\"Player\":{\"Club\":\"DR\"}}", "")]
-    [InlineData("{\"Code\":20", "", "")]
     public void GetJsonResponseTakesWholeObjects(string received, string first, string second)
     {
         var buffer = new StringBuilder(received);

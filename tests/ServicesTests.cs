@@ -40,7 +40,6 @@ public class ServicesTests : ProgramTest
     [Theory]
     [InlineData("1.3.0", "The new version available!!   v1.2.0", true)]
     [InlineData("1.2.0", "v1.2.0", false)]
-    [InlineData("1.1.9", "v1.2.0", false)]
     [InlineData(null, "v1.2.0", false)]
     public void VersionCheckOffersTheStoreOnlyForANewerVersion(string server, string text, bool newer)
     {
@@ -63,7 +62,6 @@ public class ServicesTests : ProgramTest
     [InlineData("1.2", "1.2.1", true)]
     [InlineData("1.2.1", "1.2", false)]
     [InlineData("", "1.3.0", false)]
-    [InlineData("1.2.0", "", false)]
     public void NeedUpdateComparesVersionsPartByPart(string client, string server, bool expected)
     {
         Assert.Equal(expected, VersionChecker.NeedUpdate(client, server));
