@@ -134,11 +134,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component
-    {
-    }
-
-    public class RectTransform : Transform
+    public class RectTransform : Component
     {
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
     }
@@ -185,17 +181,9 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => m_Seconds = seconds;
     }
 
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract class CustomYieldInstruction
     {
         public abstract bool keepWaiting { get; }
-
-        public object Current => null;
-
-        public bool MoveNext() => keepWaiting;
-
-        public void Reset()
-        {
-        }
     }
 
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
@@ -238,7 +226,7 @@ namespace UnityEngine
 
         public static List<string> LoadedScenes { get; } = new List<string>();
 
-        public static int FrameCount { get; private set; }
+        internal static int FrameCount { get; private set; }
 
         internal static double Now => s_Clock.Elapsed.TotalSeconds;
 
@@ -564,7 +552,7 @@ namespace UnityEngine
                     }
 
                     var current = top.Current;
-                    if (current is IEnumerator nested && !(current is CustomYieldInstruction))
+                    if (current is IEnumerator nested)
                     {
                         coroutine.m_Stack.Push(nested);
                         continue;

@@ -11,8 +11,6 @@ namespace UnityEngine.Networking
 {
     public interface IMultipartFormSection
     {
-        string sectionName { get; }
-
         byte[] sectionData { get; }
     }
 
@@ -22,8 +20,6 @@ namespace UnityEngine.Networking
         {
             sectionData = Encoding.UTF8.GetBytes(data);
         }
-
-        public string sectionName => null;
 
         public byte[] sectionData { get; }
     }
@@ -53,20 +49,18 @@ namespace UnityEngine.Networking
             DataProcessingError
         }
 
+        private readonly string m_Url;
+
         private UnityWebRequest(string url, HttpMethod method, HttpContent content)
         {
-            this.url = url;
+            m_Url = url;
             m_Method = method;
             m_Content = content;
         }
 
-        public string url { get; }
-
         public Result result { get; private set; } = Result.InProgress;
 
         public string error { get; private set; }
-
-        public long responseCode { get; private set; }
 
         public DownloadHandler downloadHandler { get; } = new DownloadHandler();
 
@@ -77,15 +71,7 @@ namespace UnityEngine.Networking
             var content = new MultipartFormDataContent();
             foreach (var section in multipartFormSections)
             {
-                var part = new ByteArrayContent(section.sectionData);
-                if (section.sectionName == null)
-                {
-                    content.Add(part);
-                }
-                else
-                {
-                    content.Add(part, section.sectionName);
-                }
+                content.Add(new ByteArrayContent(section.sectionData));
             }
 
             return new UnityWebRequest(uri, HttpMethod.Post, content);
@@ -98,10 +84,9 @@ namespace UnityEngine.Networking
             {
                 try
                 {
-                    var response = await s_Client.SendAsync(new HttpRequestMessage(m_Method, Redirect(url)) { Content = m_Content });
-                    responseCode = (long)response.StatusCode;
+                    var response = await s_Client.SendAsync(new HttpRequestMessage(m_Method, Redirect(m_Url)) { Content = m_Content });
                     downloadHandler.text = await response.Content.ReadAsStringAsync();
-                    error = response.IsSuccessStatusCode ? null : $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
+                    error = response.IsSuccessStatusCode ? null : $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}";
                     result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
                 }
                 catch (Exception exception)

@@ -112,11 +112,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
         Tab = 9,
-        Return = 13,
-        Escape = 27,
-        Space = 32,
     }
 
     public static class Input
@@ -229,8 +225,7 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceCamera
     }
 
     public sealed class Canvas : Behaviour

@@ -18,8 +18,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => m_Listeners.Add(call);
 
-        public void RemoveListener(UnityAction call) => m_Listeners.Remove(call);
-
         public void Invoke() => m_Listeners.ToList().ForEach(listener => listener());
     }
 
@@ -28,8 +26,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> m_Listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => m_Listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => m_Listeners.Remove(call);
 
         public void Invoke(T0 arg0) => m_Listeners.ToList().ForEach(listener => listener(arg0));
     }
@@ -73,11 +69,7 @@ namespace UnityEngine.EventSystems
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer) => currentSelectedGameObject = selected;
     }
 
-    public class BaseInputModule : UIBehaviour
-    {
-    }
-
-    public class StandaloneInputModule : BaseInputModule
+    public class StandaloneInputModule : UIBehaviour
     {
     }
 }
@@ -144,8 +136,6 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable, IPointerClickHandler
     {
-        public string text { get; set; } = "";
-
         public void OnPointerClick(PointerEventData eventData) => EventSystem.current?.SetSelectedGameObject(gameObject);
     }
 }

@@ -32,10 +32,7 @@ namespace Unity.Services.UserReporting
 {
     public enum MetricsGatheringMode
     {
-        Legacy,
-        Automatic,
-        Manual,
-        Disabled
+        Legacy
     }
 
     public class UserReportingService
