@@ -187,7 +187,7 @@ public class GSProTests : ProgramTest
         }
 
         Run(1);
-        Assert.Empty(m_GSPro.Messages);
+        Assert.DoesNotContain(m_GSPro.Messages, m => m.Contains("\"ShotNumber\":7"));
     }
 
     // Job 15

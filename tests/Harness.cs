@@ -25,7 +25,7 @@ public abstract class ProgramTest : IDisposable
             SetField(connector, "m_bIsConnected", false);
         }
 
-        ((TcpClient)GetField(typeof(SocketManager), "m_Client"))?.Close();
+        SocketManager.Disconnect();
         SetField(typeof(SocketManager), "m_Handlers", null);
         Engine.RunUntil(() => false, 0.3);
         SetField(typeof(SocketManager), "m_Handlers", null);
