@@ -78,6 +78,11 @@ public class GSProTests : ProgramTest
         Assert.False(Device.IsDetecting);
         Assert.Equal(Color.red, ColorOf("bleCircle"));
         Assert.Contains("Disconnected bluetooth", Text("consolText"));
+        Until(() => System.Text.RegularExpressions.Regex.IsMatch(Log(), "DRANOFENWrite:: 11-81-..-01"), 1);
+
+        Device.StartScan();
+        Device.Connect("DorvoRix-SIM");
+        Assert.False(Device.IsScanning);
     }
 
     // Job 4, and the club table's rules.
@@ -233,7 +238,7 @@ public class GSProTests : ProgramTest
     public void IdleWhileDetectingRearmsDetectionTheSecondTime()
     {
         var connector = new GameObject("device").AddComponent<DRANOFENConnector>();
-        var queue = (System.Collections.Generic.Queue<byte[]>)GetField(typeof(DRANOFENConnector), "m_Queue");
+        var queue = (System.Collections.Concurrent.ConcurrentQueue<byte[]>)GetField(typeof(DRANOFENConnector), "m_Queue");
         connector.Detect(1);
         Notify(connector, "71030100");
         Assert.Single(queue);

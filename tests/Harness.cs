@@ -33,7 +33,7 @@ public abstract class ProgramTest : IDisposable
         SetField(typeof(SingletonMonoBehaviour<SocketManager>), "<Quitting>k__BackingField", false);
         ((StringBuilder)GetField(typeof(SocketManager), "m_buffer")).Clear();
         ((System.Collections.Generic.Queue<byte[]>)GetField(typeof(SocketManager), "m_Queue")).Clear();
-        ((System.Collections.Generic.Queue<byte[]>)GetField(typeof(DRANOFENConnector), "m_Queue")).Clear();
+        SetField(typeof(DRANOFENConnector), "m_Queue", new ConcurrentQueue<byte[]>());
         Unity.Services.UserReporting.UserReportingService.Instance.ClearOngoingReport();
         Directory.CreateDirectory(m_Home);
         Environment.SetEnvironmentVariable("HOME", m_Home);

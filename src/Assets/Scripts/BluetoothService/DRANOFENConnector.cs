@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 
@@ -47,7 +49,7 @@ namespace Velsalio.Services
 
         private string _previousMessage = string.Empty;
 
-        private static Queue<byte[]> m_Queue = new Queue<byte[]>();
+        private static ConcurrentQueue<byte[]> m_Queue = new ConcurrentQueue<byte[]>();
 
         private static WaitForSeconds m_WaitForSeconds = new WaitForSeconds(0.033f);
 
@@ -85,6 +87,7 @@ namespace Velsalio.Services
                 DorvoRixBluetooth._setCharacteristicValueChangedHandler(null);
 
                 DorvoRixBluetooth._close();
+                m_bInitialized = false;
             }
             catch (Exception exception)
             {
@@ -101,10 +104,8 @@ namespace Velsalio.Services
         {
             while (true)
             {
-                if (m_Queue.Count > 0)
+                if (m_Queue.TryDequeue(out var data))
                 {
-                    var data = m_Queue.Dequeue();
-
                     _tx_cmd[0] = (byte)0x11;
                     Array.Copy(data, 0, _tx_cmd, 1, data.Length);
 
@@ -196,6 +197,7 @@ namespace Velsalio.Services
                 try
                 {
                     DorvoRixBluetooth._stopScan();
+                    m_bIsScanning = false;
                 }
                 catch (Exception exception)
                 {
@@ -233,7 +235,7 @@ namespace Velsalio.Services
         public void Detect(int mode)
         {
             _cmd_msg_detect[0] = 0x81;
-            _cmd_msg_detect[1] = (byte)((_tx_id++) & 0xff);
+            _cmd_msg_detect[1] = (byte)((Interlocked.Increment(ref _tx_id) - 1) & 0xff);
             _cmd_msg_detect[2] = (byte)mode;
 
             m_bIsDetecting = mode == 1;
@@ -294,7 +296,7 @@ namespace Velsalio.Services
         public void SetClub(int handed, int club_sel, int club_num)
         {
             _cmd_msg_club[0] = 0x82;
-            _cmd_msg_club[1] = (byte)((_tx_id++) & 0xff);
+            _cmd_msg_club[1] = (byte)((Interlocked.Increment(ref _tx_id) - 1) & 0xff);
             _cmd_msg_club[2] = (byte)club_num;
             _cmd_msg_club[3] = (byte)club_sel;
             _cmd_msg_club[4] = (byte)handed;
@@ -324,14 +326,14 @@ namespace Velsalio.Services
             m_bSendClubData = false;
 
             _cmd_msg_getclub[0] = 0x87;
-            _cmd_msg_getclub[1] = (byte)((_tx_id++) & 0xff);
+            _cmd_msg_getclub[1] = (byte)((Interlocked.Increment(ref _tx_id) - 1) & 0xff);
 
             SendCommand(_cmd_msg_getclub);
         }
 
         private void SendCommand(byte[] cmd)
         {
-            m_Queue.Enqueue(cmd);
+            m_Queue.Enqueue((byte[])cmd.Clone());
         }
 
         private void OnScanResult(string addr, int addrLength, string name, int nameLength, int rssi)
@@ -386,7 +388,7 @@ namespace Velsalio.Services
                                 await Task.Delay(3000);
 
                                 _cmd_msg_status[0] = 0x83;
-                                _cmd_msg_status[1] = (byte)((_tx_id++) & 0xff);
+                                _cmd_msg_status[1] = (byte)((Interlocked.Increment(ref _tx_id) - 1) & 0xff);
 
                                 SendCommand(_cmd_msg_status);
                             }
