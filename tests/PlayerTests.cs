@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -16,10 +17,37 @@ public class PlayerTests : ProgramTest
         Assert.Equal(Color.green, ColorOf("gsproCircle"));
         Assert.False(Get<UnityEngine.UI.Button>("gsproConnectButton").enabled);
 
+        gspro.Send(string.Concat(Enumerable.Repeat("{\"Code\":200,\"Message\":\"x\"}", 5)));
+        System.Threading.Thread.Sleep(100);
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        Run(0.1);
+        Assert.True(watch.Elapsed.TotalSeconds < 0.4, "messages blocked the frame loop");
+
         gspro.Dispose();
         Until(() => Text("consolText").Contains("Disconnected from GSPro"));
         Assert.Equal(Color.red, ColorOf("gsproCircle"));
         Assert.True(Get<UnityEngine.UI.Button>("gsproConnectButton").enabled);
+    }
+
+    // Job 1: a refused connection shows as lost; a reconnect runs one send queue.
+    [Fact]
+    public void GSProRefusedShowsDisconnectedAndReconnectKeepsOneQueue()
+    {
+        Start("GSPro");
+        Until(() => Engine.LoadedScenes.Contains("GSPro") && Text("consolText").Contains("Disconnected from GSPro"));
+        Assert.Equal(Color.red, ColorOf("gsproCircle"));
+
+        for (var i = 0; i < 2; i++)
+        {
+            using var gspro = new Listener(921);
+            Input("click", "gsproConnectButton");
+            Until(() => Script<GSProConnector>().IsConnected);
+            gspro.Dispose();
+            Until(() => !Script<GSProConnector>().IsConnected);
+        }
+
+        var coroutines = (System.Collections.IEnumerable)GetField(typeof(Engine), "s_Coroutines");
+        Assert.Single(coroutines.Cast<object>(), c => GetField(c, "m_Owner") is SocketManager && !(bool)GetField(c, "m_Done"));
     }
 
     // Job 12: the console's content height follows its text.

@@ -22,6 +22,7 @@ namespace Velsalio.Services
 
         private static byte[] responseData = new byte[256];
         private static WaitForSeconds m_WaitForSeconds = new WaitForSeconds(0.033f);
+        private static Coroutine m_QueueCoroutine;
 
         public static void AddHandler(ISocketMessageHandler handler)
         {
@@ -59,7 +60,12 @@ namespace Velsalio.Services
                     }
 
                     m_IsConnected = true;
-                    SocketManager.Instance.StartCoroutine(HandleMessageQueue());
+                    if (m_QueueCoroutine != null)
+                    {
+                        SocketManager.Instance.StopCoroutine(m_QueueCoroutine);
+                    }
+
+                    m_QueueCoroutine = SocketManager.Instance.StartCoroutine(HandleMessageQueue());
 
                     try
                     {
@@ -87,7 +93,7 @@ namespace Velsalio.Services
                                     }
                                 }
 
-                                Thread.Sleep(100);
+                                await Task.Delay(100);
                             }
                         }
                     }
@@ -98,8 +104,10 @@ namespace Velsalio.Services
                     }
                 }
             }
-            catch
+            catch (Exception exception)
             {
+                Debug.LogException(exception);
+                SocketManager.Disconnect();
             }
         }
 
