@@ -85,7 +85,6 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    // #1
     public void OnBluetoothConnected()
     {
         UpdateBTCircleColor(true);
@@ -100,7 +99,6 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    //  #2
     public void OnBluetoothDisconnected()
     {
         UpdateBTCircleColor(false);
@@ -115,7 +113,6 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    // #3
     public void OnScanResult(string addr, int addrLength, string name, int nameLength, int rssi)
     {
         UpdateBTItmeDropdown(name);
@@ -126,7 +123,6 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    // #4
     public void OnReadyData(bool hasFind, bool isReady)
     {
         if (_readyMessage != null && isReady == _readyMessage.Command.Equals("Ready"))
@@ -145,7 +141,6 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    // #5    
     Velsalio.DRANOFENShotData _shotData = null;
     DRANOFENMessage _readyMessage = null;
 
@@ -170,7 +165,6 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         );
     }
 
-    // #6
     public void OnClubData(float path, float faceAngle, float attackAngle, float dynamicLoft)
     {
         if (_shotData == null)
@@ -197,7 +191,7 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         Debug.Log($"OnClubData::{path}, {faceAngle}, {attackAngle}, {dynamicLoft}");
     }
 
-    // #7: Received player datar from AwsomeGolf external device
+    // Received player data from AwsomeGolf external device
     private readonly System.Collections.Generic.Dictionary<string, Models.ClubInfo> m_ClubDic = new System.Collections.Generic.Dictionary<string, Models.ClubInfo>()
     {
         {"Driver", new Models.ClubInfo(Models.ClubInfo.ClubType.driver, 4, 2, 2)},
@@ -269,7 +263,7 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    // #8: Received start message from AwsomeGolf external device
+    // Received start message from AwsomeGolf external device
     public void OnArmMessage(bool isArm)
     {
         Debug.Log($"OnArmMessage:: {isArm}");
@@ -292,13 +286,13 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    // #9: Received hit complete message from AwsomeGolf external device
+    // Received hit complete message from AwsomeGolf external device
     public void OnShotCompleteMessage()
     {
         Debug.Log("OnShotCompleteMessage");
     }
 
-    // #10: Received disconect request from AwsomeGolf external device
+    // Received disconect request from AwsomeGolf external device
     public void OnDisconnectMessage()
     {
         Debug.Log("OnDisconnectMessage");
@@ -309,7 +303,6 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    // #11
     public void OnAckMessage(string received, string status)
     {
         Debug.Log($"OnAckMessage::{received}, {status}");
@@ -345,7 +338,6 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    // #13: OnQueryDevice
     public void OnGetDeviceInfoMessage()
     {
         string deviceId = string.Empty;
@@ -401,7 +393,7 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    // #1: Bluetooth Handling
+    // Bluetooth Handling
     private Coroutine bleScanTimeCouroutine;
 
     private void BTScanButton_Click()
