@@ -135,8 +135,7 @@ public class VirtualSimulatorManager : MonoBehaviour, IDorvoRixBLEMessageHandler
     {
         UpdateConsoleLog($"< Get device info message from server");
         
-        var dranofenDeviceInfo = new DRANOFENDeviceInfo("DorvoRix", "4c00142570d28782550");
-        var message = JsonConvert.SerializeObject(dranofenDeviceInfo);
+        var message = JsonConvert.SerializeObject(new DRANOFENDeviceInfo("DorvoRix", "4c00142570d28782550"));
         
         if(_connector != null && _connector.IsConnected)
         {

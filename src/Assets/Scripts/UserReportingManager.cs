@@ -111,7 +111,7 @@ public class UserReportingManager : MonoBehaviour
         if(emailInput != null)
         {
             UserReportingService.Instance.SetReportSummary(emailInput.text);
-            UserReportingService.Instance.AddDimensionValue("Day", (DateTime.Now.ToString("yy-MM-dd")));
+            UserReportingService.Instance.AddDimensionValue("Day", DateTime.Now.ToString("yy-MM-dd"));
             UserReportingService.Instance.AddDimensionValue("User", emailInput.text);
 
             UserReportingService.Instance.SetReportSummary(emailInput.text);

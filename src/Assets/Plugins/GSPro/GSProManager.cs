@@ -401,10 +401,10 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
 				m_DRANOFENConnector.Detect(0);
 			}
 
-			Task.Run(new System.Action(() => 
+			Task.Run(() => 
 			{
 				m_DRANOFENConnector.Disconnect();
-			}));
+			});
 		}
 		else
 		{
@@ -419,10 +419,10 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
 
             if(!string.IsNullOrEmpty(name))
             {
-                Task.Run(new System.Action(() =>
+                Task.Run(() =>
                 {
                     m_DRANOFENConnector.Connect(name);
-                }));
+                });
 
                 bleConnectButton.enabled = false;
             }

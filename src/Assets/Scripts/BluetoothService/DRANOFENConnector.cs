@@ -106,7 +106,7 @@ namespace Velsalio.Services
             {
                 if (m_Queue.TryDequeue(out var data))
                 {
-                    _tx_cmd[0] = (byte)0x11;
+                    _tx_cmd[0] = 0x11;
                     Array.Copy(data, 0, _tx_cmd, 1, data.Length);
 
                     try
@@ -254,9 +254,8 @@ namespace Velsalio.Services
             data = null;
 
             var size = 0;
-            var bytes_read = 0;
 
-            bytes_read = DorvoRixBluetooth._read(uuid, uuid.Length, ref data, ref size);
+            var bytes_read = DorvoRixBluetooth._read(uuid, uuid.Length, ref data, ref size);
 
             Debug.Log(string.Format("{0}, {1}", bytes_read, size));
 
@@ -268,18 +267,14 @@ namespace Velsalio.Services
                 data[bytes_read] = 0;
 
                 Debug.Log(data);
-            };
+            }
 
             return bytes_read;
         }
 
         public string GetDeviceUuid()
         {
-            var size = 0;
-
-            byte[] bytes;
-
-            size = Read("86602001-6b7e-439a-bdd1-489a3213e9bb", out bytes);
+            var size = Read("86602001-6b7e-439a-bdd1-489a3213e9bb", out var bytes);
 
             if (size > 0)
             {
@@ -416,10 +411,10 @@ namespace Velsalio.Services
 
                         switch (bytes[0])
                         {
-                            case (byte)0x11: // DETECT RESPONSE
-                            case (byte)0x71: // DETECT STATUS
+                            case 0x11: // DETECT RESPONSE
+                            case 0x71: // DETECT STATUS
 
-                                if (tempByte[0] == (byte)0x01) // DETECT RESPONSE(STARTED)
+                                if (tempByte[0] == 0x01) // DETECT RESPONSE(STARTED)
                                 {
                                     bool hasClubhead = false;
                                     bool isReady = false;
@@ -439,7 +434,7 @@ namespace Velsalio.Services
 
                                     m_bSendShotData = false;
                                 }
-                                else if (tempByte[0] == (byte)0x02) // DETECT COMPLETED
+                                else if (tempByte[0] == 0x02) // DETECT COMPLETED
                                 {
                                     if (m_bSendShotData)
                                     {
@@ -452,34 +447,26 @@ namespace Velsalio.Services
 
                                     try
                                     {
-                                        float ball_speed = 0;
                                         var tmp = BitConverter.ToInt16(tempByte, 2);
-                                        ball_speed = (tmp == -32768) ? 0.0f : ((float)tmp / 100.0f); // ball speed m/s
+                                        float ball_speed = (tmp == short.MinValue) ? 0.0f : tmp / 100.0f; // ball speed m/s
 
-                                        float ball_angle = 0;
                                         tmp = BitConverter.ToInt16(tempByte, 4);
-                                        ball_angle = (tmp == -32768) ? 0.0f : ((float)tmp / 100.0f); // ball angle degree
+                                        float ball_angle = (tmp == short.MinValue) ? 0.0f : tmp / 100.0f; // ball angle degree
 
-                                        float ball_dir = 0;
                                         tmp = BitConverter.ToInt16(tempByte, 6);
-                                        ball_dir = (tmp == -32768) ? 0.0f : ((float)tmp / 100.0f); // ball y axis degree
+                                        float ball_dir = (tmp == short.MinValue) ? 0.0f : tmp / 100.0f; // ball y axis degree
 
-                                        short tmp_spin = 0;
-                                        float ball_spin = 0;
-                                        tmp_spin = BitConverter.ToInt16(tempByte, 8);
-                                        ball_spin = (tmp_spin == -32768) ? 0.0f : ((float)tmp_spin / 1.0f); // ball spin rate rpm
+                                        tmp = BitConverter.ToInt16(tempByte, 8);
+                                        float ball_spin = (tmp == short.MinValue) ? 0.0f : tmp; // ball spin rate rpm
 
-                                        float axis_spin_angle = 0;
                                         tmp = BitConverter.ToInt16(tempByte, 10);
-                                        axis_spin_angle = (tmp == -32768) ? 0.0f : ((float)tmp / 100.0f); // spin axis degree
+                                        float axis_spin_angle = (tmp == short.MinValue) ? 0.0f : tmp / 100.0f; // spin axis degree
 
-                                        float back_spin_angle = 0;
-                                        tmp_spin = BitConverter.ToInt16(tempByte, 12);
-                                        back_spin_angle = (tmp_spin == -32768) ? 0.0f : ((float)tmp_spin / 1.0f); // back spin degree
+                                        tmp = BitConverter.ToInt16(tempByte, 12);
+                                        float back_spin_angle = (tmp == short.MinValue) ? 0.0f : tmp; // back spin degree
 
-                                        float side_spin_angle = 0;
-                                        tmp_spin = BitConverter.ToInt16(tempByte, 14);
-                                        side_spin_angle = (tmp_spin == -32768) ? 0.0f : ((float)tmp_spin / 1.0f); // side spin degree
+                                        tmp = BitConverter.ToInt16(tempByte, 14);
+                                        float side_spin_angle = (tmp == short.MinValue) ? 0.0f : tmp; // side spin degree
 
                                         if (m_Handlers != null)
                                         {
@@ -498,7 +485,7 @@ namespace Velsalio.Services
 
                                     m_bIsDetecting = false;
                                 }
-                                else if (tempByte[0] == (byte)0x03) // DETECT IDLE
+                                else if (tempByte[0] == 0x03) // DETECT IDLE
                                 {
                                     int result = tempByte[2];
 
@@ -519,25 +506,21 @@ namespace Velsalio.Services
                                         return;
                                     }
                                 }
-                                else if (tempByte[0] == (byte)0x07) // DETECT CHECK_CLUBDATA
+                                else if (tempByte[0] == 0x07) // DETECT CHECK_CLUBDATA
                                 {
                                     if (m_bSendClubData)
                                     {
                                         return;
                                     }
                                         
-                                    float swing_path;
-                                    float club_face;
-                                    float attack_angle;
-                                    float dynamic_loft;
                                     var tmp = BitConverter.ToInt16(tempByte, 2);
-                                    swing_path = (tmp == -32768) ? 0.0f : ((float)tmp / 100.0f); // path
+                                    float swing_path = (tmp == short.MinValue) ? 0.0f : tmp / 100.0f; // path
                                     tmp = BitConverter.ToInt16(tempByte, 4);
-                                    club_face = (tmp == -32768) ? 0.0f : ((float)tmp / 100.0f); // faceangle
+                                    float club_face = (tmp == short.MinValue) ? 0.0f : tmp / 100.0f; // faceangle
                                     tmp = BitConverter.ToInt16(tempByte, 6);
-                                    attack_angle = (tmp == -32768) ? 0.0f : ((float)tmp / 100.0f); // attackangle
+                                    float attack_angle = (tmp == short.MinValue) ? 0.0f : tmp / 100.0f; // attackangle
                                     tmp = BitConverter.ToInt16(tempByte, 8);
-                                    dynamic_loft = (tmp == -32768) ? 0.0f : ((float)tmp / 100.0f); // effectiveloft
+                                    float dynamic_loft = (tmp == short.MinValue) ? 0.0f : tmp / 100.0f; // effectiveloft
                                     
                                     if (m_Handlers != null)
                                     {

@@ -141,7 +141,7 @@ public class AwsomeGolfManager : MonoBehaviour, IDorvoRixMessageHandler, IDorvoR
         }
     }
 
-    Velsalio.DRANOFENShotData _shotData = null;
+    DRANOFENShotData _shotData = null;
     DRANOFENMessage _readyMessage = null;
 
     int m_Handed = -1;
