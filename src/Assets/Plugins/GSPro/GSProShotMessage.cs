@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class GSProShotMessage : IGSProMessageHandler
 {
-    private CancellationTokenSource m_CanlleationToken = new CancellationTokenSource();
+    private CancellationTokenSource m_CancellationTokenSource = new CancellationTokenSource();
 	private GSPro.ShotData m_ShotData;
 	private GSProConnector m_GSProConnector;
 
@@ -44,7 +44,7 @@ public class GSProShotMessage : IGSProMessageHandler
         {
 			m_GSProConnector.RemoveHandler(this);
 
-			m_CanlleationToken.Cancel();
+			m_CancellationTokenSource.Cancel();
 		}
 	}
 
@@ -63,7 +63,7 @@ public class GSProShotMessage : IGSProMessageHandler
 			m_GSProConnector.SendMessage(m_ShotData);
 		}
 
-		WaitForResponse(m_CanlleationToken.Token);
+		WaitForResponse(m_CancellationTokenSource.Token);
 	}
 
 	private async Task WaitForResponse(CancellationToken cancellationToken)

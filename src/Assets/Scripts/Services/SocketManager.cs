@@ -153,9 +153,9 @@ namespace Velsalio.Services
             }
         }
 
-        public static string GetJsonResponse(StringBuilder m_buffer)
+        public static string GetJsonResponse(StringBuilder buffer)
         {
-            string buf = m_buffer.ToString();
+            string buf = buffer.ToString();
 
             var startIndex = buf.IndexOf('{');
 
@@ -194,7 +194,7 @@ namespace Velsalio.Services
             string result = buf.Substring(startIndex, endIndex - startIndex + 1);
 
             // 처리한 부분을 삭제(prune)
-            m_buffer.Remove(startIndex, endIndex - startIndex + 1);
+            buffer.Remove(startIndex, endIndex - startIndex + 1);
 
             return result;
         }
