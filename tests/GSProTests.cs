@@ -185,12 +185,8 @@ public class GSProTests : ProgramTest
         new GSProShotMessage(Script<GSProConnector>(), new GSPro.BalllData { Speed = 120 }, 7).Send();
         m_GSPro.Next("\"ShotNumber\":7");
         m_GSPro.Next("\"ShotNumber\":7", 2);
+        Run(0.3);
         m_GSPro.Send("{\"Code\":200,\"Message\":\"Ball Data received\"}");
-        Run(0.6);
-        while (m_GSPro.Messages.TryTake(out _))
-        {
-        }
-
         Run(1);
         Assert.DoesNotContain(m_GSPro.Messages, m => m.Contains("\"ShotNumber\":7"));
     }

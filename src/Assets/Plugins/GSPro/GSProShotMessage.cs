@@ -75,6 +75,8 @@ public class GSProShotMessage : IGSProMessageHandler
 			await Task.Delay(150);
         }
 
+		cancellationToken.ThrowIfCancellationRequested();
+
 		Debug.Log($"[##] Couldn't get a ack message from GSPro. Retry send shot message!");
 		Send();
 	}
