@@ -83,6 +83,18 @@ public class GSProTests : ProgramTest
         Device.StartScan();
         Device.Connect("DorvoRix-SIM");
         Assert.False(Device.IsScanning);
+
+        var device = Device;
+        Until(() => device.IsConnected);
+        device.gameObject.SetActive(false);
+        Run(3.2);
+        var queue = (System.Collections.Concurrent.ConcurrentQueue<byte[]>)GetField(typeof(DRANOFENConnector), "m_Queue");
+        while (queue.TryDequeue(out _))
+        {
+        }
+
+        Run(3.2);
+        Assert.Empty(queue);
     }
 
     // Job 4, and the club table's rules.
@@ -236,6 +248,7 @@ public class GSProTests : ProgramTest
         var connector = new GameObject("device").AddComponent<DRANOFENConnector>();
         var queue = (System.Collections.Concurrent.ConcurrentQueue<byte[]>)GetField(typeof(DRANOFENConnector), "m_Queue");
         connector.Detect(1);
+        Notify(connector, "71030100");
         Notify(connector, "71030100");
         Assert.Single(queue);
         Notify(connector, "71030200");

@@ -88,6 +88,7 @@ namespace Velsalio.Services
 
                 DorvoRixBluetooth._close();
                 m_bInitialized = false;
+                m_bIsConnected = false;
             }
             catch (Exception exception)
             {
@@ -398,6 +399,7 @@ namespace Velsalio.Services
         {
             if (!value.Equals(_previousMessage))
             {
+                _previousMessage = value;
                 Debug.Log("OnCharacteristicValueChanged:: " + value);
                 var bytes = HexStringToByteArray(value);
 
