@@ -125,7 +125,8 @@ public sealed class Listener : IDisposable
     public void Send(string message)
     {
         Assert.True(Engine.RunUntil(() => m_Client != null, 5), "no client");
-        m_Client.GetStream().Write(Encoding.ASCII.GetBytes(message), 0, message.Length);
+        var bytes = Encoding.UTF8.GetBytes(message);
+        m_Client.GetStream().Write(bytes, 0, bytes.Length);
     }
 
     // The next message received that contains the text, skipping the others.

@@ -22,6 +22,9 @@ public class PlayerTests : ProgramTest
         var watch = System.Diagnostics.Stopwatch.StartNew();
         Run(0.1);
         Assert.True(watch.Elapsed.TotalSeconds < 0.4, "messages blocked the frame loop");
+        var text = new string('x', 232) + "é";
+        gspro.Send("{\"Code\":200,\"Message\":\"" + text + "\"}");
+        Until(() => Log().Contains("OnResponseMessage::200, " + text));
 
         gspro.Dispose();
         Until(() => Text("consolText").Contains("Disconnected from GSPro"));

@@ -21,6 +21,8 @@ namespace Velsalio.Services
         private static StringBuilder m_buffer = new StringBuilder();
 
         private static byte[] responseData = new byte[256];
+        private static Decoder m_Decoder = Encoding.UTF8.GetDecoder();
+        private static char[] m_Chars = new char[Encoding.UTF8.GetMaxCharCount(responseData.Length)];
         private static WaitForSeconds m_WaitForSeconds = new WaitForSeconds(0.033f);
         private static Coroutine m_QueueCoroutine;
 
@@ -79,7 +81,7 @@ namespace Velsalio.Services
                                 break;
                             }
 
-                            m_buffer.Append(Encoding.UTF8.GetString(responseData, 0, bytes));
+                            m_buffer.Append(m_Chars, 0, m_Decoder.GetChars(responseData, 0, bytes, m_Chars, 0));
 
                             var message = string.Empty;
 
