@@ -121,6 +121,7 @@ namespace Velsalio.Services
             }
 
             m_IsConnected = false;
+            m_Stream = null;
 
             if (m_Handlers != null)
             {
