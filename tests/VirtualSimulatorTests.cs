@@ -4,7 +4,7 @@ using Xunit;
 
 public class VirtualSimulatorTests : ProgramTest
 {
-    private readonly Listener m_Server = new Listener(9300);
+    private Listener m_Server = new Listener(9300);
 
     public override void Dispose() => m_Server.Dispose();
 
@@ -41,7 +41,15 @@ public class VirtualSimulatorTests : ProgramTest
 
         StartConnected();
         Assert.Contains("- Trying to connect 127.0.0.1:9300", Text("_console"));
+        Run(3);
+        Input("click", "_disconnectButton");
+        Run(0.5);
+        m_Server.Dispose();
+        m_Server = new Listener(9300);
+        Input("click", "_connectButton");
+        var watch = System.Diagnostics.Stopwatch.StartNew();
         m_Server.Next("HeartBeat", 11);
+        Assert.True(watch.Elapsed.TotalSeconds > 9, "the first connection's heartbeat went on");
 
         Input("click", "_disconnectButton");
         Until(() => ColorOf("_connectStateDotImage").Equals(Color.red));

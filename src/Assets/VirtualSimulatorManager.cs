@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Velsalio;
 using Velsalio.Services;
@@ -51,6 +52,7 @@ public class VirtualSimulatorManager : MonoBehaviour, IDorvoRixBLEMessageHandler
     private StringBuilder _log = new StringBuilder();
     private DRANOFENShotData _shotData = null;
     private DRANOFENMessage _readyData = null;
+    private CancellationTokenSource _heartBeatCancellation = null;
 
     private void Awake()
     {
@@ -102,9 +104,12 @@ public class VirtualSimulatorManager : MonoBehaviour, IDorvoRixBLEMessageHandler
     public void OnTCPCOnnectionStateChanged(bool isConnected)
     {
         _connectStateDotImage.color = isConnected ? Color.green : Color.red;
+        _heartBeatCancellation?.Cancel();
 
         if(isConnected)
         {
+            _heartBeatCancellation = new CancellationTokenSource();
+            var cancellationToken = _heartBeatCancellation.Token;
             Task.Run(async () =>
             {
                 var statusData = new DRANOFENMessage();
@@ -114,7 +119,7 @@ public class VirtualSimulatorManager : MonoBehaviour, IDorvoRixBLEMessageHandler
 
                 while(_connector != null && _connector.IsConnected)
                 {
-                    await Task.Delay(10000);
+                    await Task.Delay(10000, cancellationToken);
                     _connector.SendMessage(serializedJson);
                 }
             });
