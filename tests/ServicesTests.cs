@@ -82,6 +82,16 @@ public class ServicesTests : ProgramTest
         Until(() => Log().Contains("serial number:DRX-SIM-000123 uses gspro"));
     }
 
+    [Fact]
+    public void FailedUsageReportLogsTheError()
+    {
+        using var gspro = new Listener(921);
+        StartGSPro();
+        ConnectDevice();
+        Until(() => Count(Log(), "Connection refused") == 2);
+        Assert.DoesNotContain("uses gspro", Log());
+    }
+
     private static void OpenReport()
     {
         StartGSPro();

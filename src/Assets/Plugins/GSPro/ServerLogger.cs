@@ -34,7 +34,7 @@ public class ServerLogger : MonoBehaviour
 
         if (www.result != UnityWebRequest.Result.Success) 
         {
-            Debug.Log("serial number:" + uuid + " uses gspro");
+            Debug.Log(www.error);
         }
         else 
         {
