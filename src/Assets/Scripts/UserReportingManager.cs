@@ -58,7 +58,7 @@ public class UserReportingManager : MonoBehaviour
              }
         }
 
-        userReportSubmitting = new UnityEvent();
+        userReportSubmitting = userReportSubmitting ?? new UnityEvent();
         
         string filePath = Path.Combine(Application.persistentDataPath, "Player.log");
         if(File.Exists(filePath))

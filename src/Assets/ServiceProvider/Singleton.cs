@@ -29,7 +29,7 @@ public class SingletonMonoBehaviour<T> : MonoBehaviour where T : Component
     {
         RemoveDuplicates();
 
-        if(gameObject != null)
+        if(instance == this)
         {
             OnAwake();
         }
