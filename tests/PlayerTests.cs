@@ -22,7 +22,7 @@ public class PlayerTests : ProgramTest
         var watch = System.Diagnostics.Stopwatch.StartNew();
         Run(0.1);
         Assert.True(watch.Elapsed.TotalSeconds < 0.4, "messages blocked the frame loop");
-        var text = new string('x', 232) + "é";
+        var text = new string('x', 232) + "é"; // its two bytes fall on both sides of the 256-byte read
         gspro.Send("{\"Code\":200,\"Message\":\"" + text + "\"}");
         Until(() => Log().Contains("OnResponseMessage::200, " + text));
 

@@ -88,7 +88,7 @@ public class ServicesTests : ProgramTest
         using var gspro = new Listener(921);
         StartGSPro();
         ConnectDevice();
-        Until(() => Count(Log(), "Connection refused") == 2);
+        Until(() => Count(Log(), "Connection refused") == 2); // the version check's, then the usage report's
         Assert.DoesNotContain("uses gspro", Log());
     }
 
