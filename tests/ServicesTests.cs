@@ -77,7 +77,8 @@ public class ServicesTests : ProgramTest
         Run(1);
         Assert.Empty(web.Usage);
         ConnectDevice();
-        Assert.True(web.Usage.TryTake(out var body, 5000));
+        string body = null;
+        Until(() => web.Usage.TryTake(out body)); // frames must run for the report to start
         Assert.Contains("cn=gspro&sn=DRX-SIM-000123", body);
         Until(() => Log().Contains("serial number:DRX-SIM-000123 uses gspro"));
     }

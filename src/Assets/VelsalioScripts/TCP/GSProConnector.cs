@@ -19,7 +19,7 @@ public class GSProConnector : MonoBehaviour, ISocketMessageHandler
 
     public bool IsConnected { get => m_IsConnected; }
 
-    private void Start()
+    private void Awake()
     {
         SocketManager.AddHandler(this);
     }
